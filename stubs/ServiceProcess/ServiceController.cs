@@ -71,10 +71,6 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            if (Status == ServiceControllerStatus.Running)
-            {
-                throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is running.");
-            }
             var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c 'eval exec \"$(cat \"$0\")\"' '" + _file + "'") { UseShellExecute = false });
             File.WriteAllText(_file + ".pid", process.Id.ToString());
         }
