@@ -156,10 +156,6 @@ class Connection(socketserver.BaseRequestHandler):
         if user.lower() != "sa" or password != PASSWORD:
             self.send(error(18456, "Login failed for user '%s'." % user, severity=14) + done(status=2))
             return False
-        if database.lower() not in (db.lower() for db in databases()):
-            self.send(error(4060, "Cannot open database \"%s\" requested by the login. The login failed." % database,
-                            severity=11) + done(status=2))
-            return False
         size = str(struct.unpack_from("<I", message, 8)[0])
         ack = b"\x01" + message[4:8][::-1] + b_varchar("Microsoft SQL Server") + bytes([15, 0, 7, 208])
         self.send(token(0xE3, b"\x01" + b_varchar(database) + b_varchar("master")) +
