@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -137,7 +138,7 @@ namespace CreateDatabase
             {
                 _connection = new SqlConnection();
                 string name = Environment.MachineName;
-                _connection.ConnectionString = "Data Source=" + name + "\\QSP" + QSVersion + ";Initial Catalog=Master;Persist Security Info=True;User ID=sa;Password=YOUR_PASSWORD";
+                _connection.ConnectionString = "Data Source=" + name + "\\QSP" + QSVersion + ";" + ConfigurationManager.ConnectionStrings["Master"].ConnectionString;
                 _connection.Open();
                 return true;
             }
