@@ -353,7 +353,7 @@ namespace CreateDatabase
                 {
                     dirinfo = new DirectoryInfo(path);
 
-                    if (dirinfo != null && dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
+                    if (dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
                     {
                         sb.AppendLine(path);
                         number++;
@@ -366,7 +366,7 @@ namespace CreateDatabase
                 {
                     dirinfo = new DirectoryInfo(path);
 
-                    if (dirinfo != null && dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
+                    if (dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
                     {
                         sb.AppendLine(path);
                         number++;
@@ -379,7 +379,7 @@ namespace CreateDatabase
                 {
                     dirinfo = new DirectoryInfo(path);
 
-                    if (dirinfo != null && dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
+                    if (dirinfo.Attributes.HasFlag(FileAttributes.Compressed))
                     {
                         sb.AppendLine(path);
                         number++;
