@@ -232,31 +232,31 @@ namespace CreateDatabase
             try
             {
                 string path = Path.GetDirectoryName(Application.ExecutablePath);
-                string file = path + @"\" + @"SQLServerQSC2019.bat";
+                string file = path + @"\SQLServerQSC2019.bat";
                 if (File.Exists(file))
                 {
                     File.Delete(file);
                 }
 
-                file = path + @"\" + @"SQLServerQSC2017.bat";
+                file = path + @"\SQLServerQSC2017.bat";
                 if (File.Exists(file))
                 {
                     File.Delete(file);
                 }
 
-                file = path + @"\" + @"SQLServerQSC2016SP1.bat";
+                file = path + @"\SQLServerQSC2016SP1.bat";
                 if (File.Exists(file))
                 {
                     File.Delete(file);
                 }
 
-                file = path + @"\" + @"SQLServerQSC2014SP1.bat";
+                file = path + @"\SQLServerQSC2014SP1.bat";
                 if (File.Exists(file))
                 {
                     File.Delete(file);
                 }
 
-                file = path + @"\" + @"SQLServerQSC2008R2SP2.bat";
+                file = path + @"\SQLServerQSC2008R2SP2.bat";
                 if (File.Exists(file))
                 {
                     File.Delete(file);
@@ -452,7 +452,7 @@ namespace CreateDatabase
                 string datafilepath = _dataFilePath + @"\" + MDFFileName;
                 string logfilepath = _logFilePath + @"\" + LDFFileName;
 
-                string path = Path.GetDirectoryName(Application.ExecutablePath) + @"\" + @"qsps.qsc";
+                string path = Path.GetDirectoryName(Application.ExecutablePath) + @"\qsps.qsc";
 
                 if (!File.Exists(path))
                 {
